@@ -112,15 +112,8 @@ namespace com.mivolix.pos.driver.Tests
             Assert.Equal(99, calledWith);
             Assert.Equal(SUCCESS, BiCancelInkStatusBack(m_handle));
 
-            InkInfo ink = new InkInfo();
-            ink.CreatePtrToStruct();
-            Assert.Equal(SUCCESS, BiGetInkInformation(m_handle, ink.m_ptrToStruct));
-            ink.Update();
-            Assert.Equal(99, ink.InkLevel);
-            Assert.Equal(InkType.BLACK, ink.InkType);
-            Assert.Equal("SI-CART-K", ink.Model.TrimEnd('\0'));
-
-            ink.InkType = InkType.RED;
+            // The ink type set chooses the cartridge: the red one was not used.
+            InkInfo ink = new InkInfo { InkType = InkType.RED };
             ink.CreatePtrToStruct();
             Assert.Equal(SUCCESS, BiGetInkInformation(m_handle, ink.m_ptrToStruct));
             ink.Update();

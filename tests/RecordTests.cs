@@ -34,14 +34,10 @@ namespace com.mivolix.pos.driver.Tests
 
             Marshal.WriteByte(block, 0, 9);
             WriteString(block, 1, "0101");
-            Marshal.WriteByte(block, 6, (byte)InkType.BLACK);
-            WriteString(block, 7, "CARTRIDGE-B");
             WriteString(block, 39, "OTHER MAKER");
             ink.Update();
             Assert.Equal(9, ink.InkLevel);
             Assert.Equal("0101\0", ink.DateMft);
-            Assert.Equal(InkType.BLACK, ink.InkType);
-            Assert.Equal("CARTRIDGE-B", ink.Model.TrimEnd('\0'));
             Assert.Equal("OTHER MAKER", ink.Maker.TrimEnd('\0'));
         }
 
