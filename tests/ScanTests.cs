@@ -71,12 +71,13 @@ namespace com.mivolix.pos.driver.Tests
             string port = null;
             ReadCallback back = name => { port = name; return 0; };
             Marshal.WriteInt32(m_block, 256);
+            Marshal.WriteByte(m_block, 7, 9);
             Assert.Equal(SUCCESS, BiSCNSetReadBackFunctionEx(m_handle, back, m_block, m_block + 8, m_block + 4, m_block + 5, m_block + 6));
             Assert.Equal(SUCCESS, BiSCNGetImageRemainingCapacity(m_handle, out int capacity));
-            Assert.Equal(SUCCESS, BiSCNReadImage(m_handle, 7, 0, 0, 1, m_block + 5, 1));
+            Assert.Equal(SUCCESS, BiSCNReadImage(m_handle, 7, 0, 0, 1, m_block + 7, 1));
             Assert.Equal(m_document, port);
             Assert.Equal(100, Marshal.ReadByte(m_block, 4));
-            Assert.Equal([.. image, 0], RecordTests.ReadBytes(m_block + 8, Marshal.ReadInt32(m_block)));
+            Assert.Equal([.. image, 9], RecordTests.ReadBytes(m_block + 8, Marshal.ReadInt32(m_block)));
             Assert.Equal(SUCCESS, BiSCNCancelReadBack(m_handle));
             GC.KeepAlive(back);
             Assert.Equal(SUCCESS, BiSCNGetImageRemainingCapacity(m_handle, out int left));
