@@ -1,9 +1,3 @@
-using System;
-using System.IO;
-using System.Runtime.InteropServices;
-using static com.mivolix.pos.driver.ErrorCode;
-using static com.mivolix.pos.driver.LibWrapper;
-
 namespace com.mivolix.pos.driver.Tests
 {
     // Opens one device of the stand-in on a document file of its own for each test.

@@ -1,5 +1,3 @@
-using System;
-using System.Runtime.InteropServices;
 using System.Text;
 
 namespace com.mivolix.pos.driver.Tests
