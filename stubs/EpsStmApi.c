@@ -165,7 +165,13 @@ static int status(Device *d)
 }
 
 /* A job that needs a document and finds none leaves the device in error. */
-#define NEED_DOCUMENT if (!hasDocument(d)) { d->error = 1; return ERR_NO_DOCUMENT; }
+static int noDocument(Device *d)
+{
+    d->error = 1;
+    return ERR_NO_DOCUMENT;
+}
+
+#define NEED_DOCUMENT if (!hasDocument(d)) return noDocument(d)
 
 /* Copies length bytes into a buffer of *room bytes: too small is an error; *room becomes what was written. */
 static int copyOut(void *buffer, int *room, const void *data, int length)
@@ -522,11 +528,7 @@ int BiMICRReadCheck(int iHandle, uint8_t readFont, uint8_t waitInsertionTime)
     DEVICE;
     int size;
     char *document = (char *)readFile(d->port, &size);
-    if (!document)
-    {
-        d->error = 1;
-        return ERR_NO_DOCUMENT;
-    }
+    if (!document) return noDocument(d);
     document[strcspn(document, "\r\n")] = 0;
     snprintf(d->micr, sizeof(d->micr), "%s", document);
     free(document);
@@ -710,11 +712,7 @@ int BiSCNReadImage(int iHandle, uint16_t wId, uint8_t bSelectSheet, uint8_t bWai
     DEVICE;
     int size;
     uint8_t *document = readFile(d->port, &size);
-    if (!document)
-    {
-        d->error = 1;
-        return ERR_NO_DOCUMENT;
-    }
+    if (!document) return noDocument(d);
     Image *image = findImage(d, wId);
     int room = remainingCapacity(d) + (image ? image->size : 0);
     for (int i = 0; i < MAX_IMAGES && !image; i++)
