@@ -35,14 +35,14 @@ ink.CreatePtrToStruct();
 if (Succeeded("BiGetInkInformation", BiGetInkInformation(handle, ink.m_ptrToStruct)))
 {
     ink.Update();
-    Console.WriteLine($"ink: {ink.InkLevel}%, made {ink.DateMft.TrimEnd('\0')}, {ink.Model.TrimEnd('\0')} by {ink.Maker.TrimEnd('\0')}");
+    Console.WriteLine($"ink: {ink.InkLevel}%, made {ink.DateMft}, {ink.Model} by {ink.Maker}");
 }
 MFBase mf = new MFBase { Timeout = 3000, SuccessEject = MfEjectType.WAIT };
 mf.BuzzerHz[MfBuzzerType.SUCCESS] = MfBuzzerHz.HIGH;
 mf.CreatePtrToStruct();
 Succeeded("BiSCNMICRFunction", BiSCNMICRFunction(handle, mf.m_ptrToStruct, 1));
 mf.Update();
-Console.WriteLine($"MF function: Ret {mf.Ret}, port {mf.PortName.TrimEnd('\0')}");
+Console.WriteLine($"MF function: Ret {mf.Ret}, port {mf.PortName}");
 byte size = 255;
 IntPtr line = Marshal.AllocHGlobal(size);
 if (Succeeded("BiMICRRetransmissionCheckData", BiMICRRetransmissionCheckData(handle, ref size, line, out _, out _, 1000)))

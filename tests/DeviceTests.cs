@@ -112,10 +112,10 @@ namespace com.mivolix.pos.driver.Tests
             Assert.Equal(SUCCESS, BiGetInkInformation(m_handle, ink.m_ptrToStruct));
             ink.Update();
             Assert.Equal(100, ink.InkLevel);
-            Assert.Equal("2611", ink.DateMft.TrimEnd('\0'));
+            Assert.Equal("2611", ink.DateMft);
             Assert.Equal(InkType.RED, ink.InkType);
-            Assert.Equal("SI-CART-R", ink.Model.TrimEnd('\0'));
-            Assert.Equal("STAND-IN INK", ink.Maker.TrimEnd('\0'));
+            Assert.Equal("SI-CART-R", ink.Model);
+            Assert.Equal("STAND-IN INK", ink.Maker);
 
             IntPtr cartridges = Marshal.AllocHGlobal(2);
             Marshal.WriteInt16(cartridges, -1);

@@ -32,11 +32,13 @@ namespace com.mivolix.pos.driver.Tests
 
             Marshal.WriteByte(block, 0, 9);
             WriteString(block, 1, "0101");
+            WriteString(block, 7, "CART");
             WriteString(block, 39, "OTHER MAKER");
             ink.Update();
             Assert.Equal(9, ink.InkLevel);
-            Assert.Equal("0101\0", ink.DateMft);
-            Assert.Equal("OTHER MAKER", ink.Maker.TrimEnd('\0'));
+            Assert.Equal("0101", ink.DateMft);
+            Assert.Equal("CART", ink.Model);
+            Assert.Equal("OTHER MAKER", ink.Maker);
         }
 
         [Fact]
@@ -60,9 +62,9 @@ namespace com.mivolix.pos.driver.Tests
             ink.DateMft = "26";
             ink.Model = "AB";
             ink.Maker = "C";
-            Assert.Equal("26", ink.DateMft.TrimEnd('\0'));
-            Assert.Equal("AB", ink.Model.TrimEnd('\0'));
-            Assert.Equal("C", ink.Maker.TrimEnd('\0'));
+            Assert.Equal("26", ink.DateMft);
+            Assert.Equal("AB", ink.Model);
+            Assert.Equal("C", ink.Maker);
         }
 
         [Fact]
@@ -101,7 +103,7 @@ namespace com.mivolix.pos.driver.Tests
             WriteString(block, 45, "COM9");
             Assert.Equal((nint)4321, mf.NotifyEvent);
             Assert.Equal(ErrorCode.ERR_NO_DOCUMENT, mf.Ret);
-            Assert.Equal("COM9", mf.PortName.TrimEnd('\0'));
+            Assert.Equal("COM9", mf.PortName);
             Marshal.FreeHGlobal(eventHandle);
         }
 

@@ -101,7 +101,7 @@ namespace com.mivolix.pos.driver.Tests
             Assert.Equal(SUCCESS, BiSCNMICRFunction(m_handle, mf.m_ptrToStruct, 1));
             mf.Update();
             Assert.Equal(SUCCESS, mf.Ret);
-            Assert.Equal(m_document, mf.PortName.TrimEnd('\0'));
+            Assert.Equal(m_document, mf.PortName);
             Assert.Equal(0x4000 + m_handle, mf.NotifyEvent);
             Assert.Equal(SUCCESS, BiGetCounter(m_handle, 5, out int read));
             Assert.Equal(1, read);
