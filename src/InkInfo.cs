@@ -54,7 +54,7 @@ namespace com.mivolix.pos.driver
         public string DateMft
         {
             // The string ends at the first zero character, as native code reads it.
-            get { return new string(m_Struct.szDateMft).Split('\0')[0]; }
+            get { return new string(m_Struct.szDateMft).Split('\0', 2)[0]; }
             set {
                 Array srcArray = value.ToCharArray();
                 // The check uses >= so one slot is always left for the terminating zero. DateMft
@@ -77,7 +77,7 @@ namespace com.mivolix.pos.driver
         }
         public string Model
         {
-            get { return new string(m_Struct.szModel).Split('\0')[0]; }
+            get { return new string(m_Struct.szModel).Split('\0', 2)[0]; }
             set {
                 Array srcArray = value.ToCharArray();
                 if (srcArray.GetLength(0) >= m_Struct.szModel.GetLength(0))
@@ -90,7 +90,7 @@ namespace com.mivolix.pos.driver
         }
         public string Maker
         {
-            get { return new string(m_Struct.szMaker).Split('\0')[0]; }
+            get { return new string(m_Struct.szMaker).Split('\0', 2)[0]; }
             set {
                 Array srcArray = value.ToCharArray();
                 if (srcArray.GetLength(0) >= m_Struct.szMaker.GetLength(0))

@@ -125,7 +125,7 @@ namespace com.mivolix.pos.driver
         public string PortName
         {
             get {
-                return new string(m_Struct.cPortName).Split('\0')[0];
+                return new string(m_Struct.cPortName).Split('\0', 2)[0];
             }
         }
 
