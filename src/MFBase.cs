@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using static com.mivolix.pos.driver.LibWrapper;
 
 namespace com.mivolix.pos.driver
 {
