@@ -97,7 +97,7 @@ namespace com.mivolix.pos.driver
                     return IntPtr.Zero;
                 }
                 // Only 32 bits are read at the stored address, then widened to a pointer.
-                return (IntPtr)Marshal.ReadInt32(m_Struct.lphNotifyEvent);
+                return Marshal.ReadInt32(m_Struct.lphNotifyEvent);
             }
         }
 
@@ -156,7 +156,7 @@ namespace com.mivolix.pos.driver
             // together with MF_Base.
             m_Struct.iSize = Marshal.SizeOf(m_Struct);
             m_Struct.iVersion = MF_BASE_VERSION01;
-            m_Struct.iRet = (int)0;
+            m_Struct.iRet = 0;
             m_Struct.wErrorEject = (ushort)MfEjectType.WAIT;
             m_Struct.dwNotifyType = MF_BASE_MESSAGE_EVENT;
             CreatePtrToStruct();
