@@ -109,8 +109,8 @@ namespace com.mivolix.pos.driver
             // Only the type decides the size, so it can be taken before m_Struct is filled in.
             m_ptrToStruct = Marshal.AllocCoTaskMem(Marshal.SizeOf(m_Struct));
             m_Struct = new STINKINFO();
-            m_Struct.cInkLevel = 1;
-            m_Struct.cInkType = 1;
+            m_Struct.cInkLevel = INK_LEVEL_MIN;
+            m_Struct.cInkType = (byte)InkType.BLACK;
             // The defaults are written out and read straight back. The read-back gives the array
             // fields real arrays of SizeConst length, which the setters index into.
             CreatePtrToStruct();
